@@ -81,9 +81,9 @@ namespace BELROTIA.Common
         {
             BELROTIA.Common.General.LogInFile("READING SETTINGS FOR SERVICE with location_id=" + location_id + " company_linked=" + company_linked + " service_name=" + service_name, false);
 
-            // The base key is the first 33 characters of APP_ROOT_KEY, which is the parent of the
+            // The base key is the first 30 characters of APP_ROOT_KEY, which is the parent of the
             // per-service subkeys. Changing APP_ROOT_KEY needs this length changed to match.
-            BELROTIA.Common.AppSettings.APP_ROOT_KEY_BASE = BELROTIA.Common.AppSettings.APP_ROOT_KEY.Substring(0, 33);
+            BELROTIA.Common.AppSettings.APP_ROOT_KEY_BASE = BELROTIA.Common.AppSettings.APP_ROOT_KEY.Substring(0, 30);
             string registryKey = APP_ROOT_KEY_BASE;
 
             BELROTIA.Common.General.LogInFile("registryKey: " + registryKey + ", SERVICES_PREFIX: " + BELROTIA.Common.AppSettings.SERVICES_PREFIX, false);
@@ -98,7 +98,7 @@ namespace BELROTIA.Common
                         // This matches any subkey whose name contains SERVICES_PREFIX (note the
                         // trailing space). Only the one whose decrypted location_id and
                         // company_linked equal the current values is used.
-                        if (currSubKey.LastIndexOf(BELROTIA.Common.AppSettings.SERVICES_PREFIX) > -1)
+                        if (currSubKey.LastIndexOf(BELROTIA.Common.AppSettings.SERVICES_PREFIX, StringComparison.OrdinalIgnoreCase) > -1)
                         {
                             RegistryKey currKey = Registry.LocalMachine.OpenSubKey(registryKey + "\\" + currSubKey);
                             // Every matching subkey must hold location_id and company_linked
@@ -239,7 +239,7 @@ namespace BELROTIA.Common
                 int key_pos = APP_ROOT_KEY.LastIndexOf("\\");
                 // key_pos is not used. The base key is cut to a fixed length here, the same as in
                 // ReadSettingsService.
-                APP_ROOT_KEY_BASE = APP_ROOT_KEY.Substring(0, 33);
+                APP_ROOT_KEY_BASE = APP_ROOT_KEY.Substring(0, 30);
                 hk = Registry.LocalMachine;                
                 k = hk.OpenSubKey(APP_ROOT_KEY, true);
 

@@ -65,9 +65,9 @@ namespace BELROTIA.Common
         {
             General.LogInFile("READING SETTINGS FOR SERVICE with location_id=" + location_id + " company_linked=" + company_linked + " service_name=" + service_name);
 
-            // The base key is the first 33 characters of APP_ROOT_KEY. A root key shorter than 33
-            // characters makes Substring throw.
-            APP_ROOT_KEY_BASE = APP_ROOT_KEY.Substring(0, 33);
+            // The base key is the first 30 characters of APP_ROOT_KEY, the parent of the
+            // per-service subkeys. A root key shorter than 30 characters makes Substring throw.
+            APP_ROOT_KEY_BASE = APP_ROOT_KEY.Substring(0, 30);
             var registryKey = APP_ROOT_KEY_BASE;
             General.LogInFile("registryKey: " + registryKey + ", SERVICES_PREFIX: " + SERVICES_PREFIX);
 
@@ -80,7 +80,7 @@ namespace BELROTIA.Common
                     {
                         // Only subkeys whose name contains SERVICES_PREFIX are treated as
                         // per-service entries; any other subkey under the base key is skipped.
-                        if (currSubKey.LastIndexOf(SERVICES_PREFIX) <= -1)
+                        if (currSubKey.LastIndexOf(SERVICES_PREFIX, StringComparison.OrdinalIgnoreCase) <= -1)
                             continue;
 
                         RegistryKey subRegistryKey = Registry.LocalMachine.OpenSubKey(registryKey + "\\" + currSubKey);
@@ -205,10 +205,10 @@ namespace BELROTIA.Common
             try
             {
                 int last_bk_index = APP_ROOT_KEY.LastIndexOf("\\");
-                // This is the same 33-character cut as in ReadSettingsService; it throws when
+                // This is the same 30-character cut as in ReadSettingsService; it throws when
                 // APP_ROOT_KEY is shorter, and then every value read after it keeps its earlier or
                 // default value.
-                string newRoot = APP_ROOT_KEY.Substring(0, 33);
+                string newRoot = APP_ROOT_KEY.Substring(0, 30);
                 APP_ROOT_KEY_BASE = newRoot;
  
                 hklm = Registry.LocalMachine;

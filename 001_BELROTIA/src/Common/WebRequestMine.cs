@@ -6,6 +6,8 @@ using System.IO;
 
 namespace BELROTIA.Common
 {
+    delegate int ProcessResponse(string response);
+
     /// <summary>
     /// GET or form POST helper that retries failed calls and passes the body of a 200 response to a
     /// ProcessResponse callback.

@@ -71,9 +71,9 @@ namespace BELROTIA.Common
             log("in stopServices()");
             try
             {
-                // Rebuilt from the first 33 characters of APP_ROOT_KEY on every call; an
+                // Rebuilt from the first 30 characters of APP_ROOT_KEY on every call; an
                 // APP_ROOT_KEY shorter than that throws and the method returns false.
-                AppSettings.APP_ROOT_KEY_BASE = AppSettings.APP_ROOT_KEY.Substring(0, 33);
+                AppSettings.APP_ROOT_KEY_BASE = AppSettings.APP_ROOT_KEY.Substring(0, 30);
 
                 string result;
 
@@ -87,7 +87,7 @@ namespace BELROTIA.Common
                         {
                             // Matches the prefix anywhere in the subkey name, not only at its
                             // start.
-                            if (thisKey.LastIndexOf(AppSettings.SERVICES_PREFIX_MAIN) > -1)
+                            if (thisKey.LastIndexOf(AppSettings.SERVICES_PREFIX_MAIN, StringComparison.OrdinalIgnoreCase) > -1)
                             {
                                 RegistryKey currentKey = Registry.LocalMachine.OpenSubKey(firstKey + @"\" + thisKey);
                                 ServiceInfo si = new ServiceInfo(thisKey);
@@ -159,7 +159,7 @@ namespace BELROTIA.Common
                 List<string> jsonList = new List<string>();
                 Random rnd = new Random();
 
-                AppSettings.APP_ROOT_KEY_BASE = AppSettings.APP_ROOT_KEY.Substring(0, 33);
+                AppSettings.APP_ROOT_KEY_BASE = AppSettings.APP_ROOT_KEY.Substring(0, 30);
 
                 string firstKey = AppSettings.APP_ROOT_KEY_BASE;
                 using (RegistryKey componentsKey = Registry.LocalMachine.OpenSubKey(firstKey))
@@ -169,7 +169,7 @@ namespace BELROTIA.Common
                         //go through all keys that start with SERVICES_PREFIX_MAIN
                         foreach (string thisKey in componentsKey.GetSubKeyNames())
                         {
-                            if (thisKey.LastIndexOf(AppSettings.SERVICES_PREFIX_MAIN) > -1)
+                            if (thisKey.LastIndexOf(AppSettings.SERVICES_PREFIX_MAIN, StringComparison.OrdinalIgnoreCase) > -1)
                             {
 
                                 // get company
@@ -189,7 +189,7 @@ namespace BELROTIA.Common
                             {
                                 // Only the SCD subkey supplies site_url; without it the list is
                                 // built but nothing is sent.
-                                if (thisKey.Equals("SCD", StringComparison.Ordinal))
+                                if (thisKey.Equals("SCD", StringComparison.OrdinalIgnoreCase))
                                 {
                                     // get site url
                                     RegistryKey currentKey = Registry.LocalMachine.OpenSubKey(firstKey + @"\" + thisKey);
@@ -322,7 +322,7 @@ namespace BELROTIA.Common
             log("in startFirstService()");
             try
             {
-                AppSettings.APP_ROOT_KEY_BASE = AppSettings.APP_ROOT_KEY.Substring(0, 33);
+                AppSettings.APP_ROOT_KEY_BASE = AppSettings.APP_ROOT_KEY.Substring(0, 30);
 
                 string result;
 
@@ -334,7 +334,7 @@ namespace BELROTIA.Common
                         //go through all keys that start with SERVICES_PREFIX_MAIN
                         foreach (string thisKey in componentsKey.GetSubKeyNames())
                         {
-                            if (thisKey.LastIndexOf(AppSettings.SERVICES_PREFIX_MAIN) > -1)
+                            if (thisKey.LastIndexOf(AppSettings.SERVICES_PREFIX_MAIN, StringComparison.OrdinalIgnoreCase) > -1)
                             {
                                 RegistryKey currentKey = Registry.LocalMachine.OpenSubKey(firstKey + @"\" + thisKey);
                                 ServiceInfo si = new ServiceInfo(thisKey);
