@@ -1,5 +1,8 @@
 using BELROTIA.Common;
 using System;
+using System.Collections;
+using System.Globalization;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace BELROTIA
@@ -15,10 +18,17 @@ namespace BELROTIA
         public bool m_autoSynch = false;
         public bool m_autoDoorOpen = false;
 
+        // The settings that SaveSettings writes and the server sends; location_id, company,
+        // scd_code, site_url and the service user and password stay as they are set here.
+        private static readonly string[] SERVER_SETTINGS = { "timeinterval_logsM", "timeinterval_logsS", "timeinterval_dooropenH", "clear_logs_type", "timeinterval_clearlogs", "clear_logs_periode", "timeinterval_settings", "time_devices_clock_synch", "update_version_info", "local_version_info", "device_enable_disable", "location_cardDuress_enabled", "autoupdate_lastdate", "autoupdate_counter" };
+
+        private string v_exe = Application.ProductVersion;
+
         internal TextBox txt_SiteUrl = new TextBox();
         internal TextBox txt_Company = new TextBox();
         internal TextBox txt_ScdCode = new TextBox();
         internal Button btn_Save = new Button();
+        internal Button btn_ReadSettings = new Button();
         internal FlowLayoutPanel pnl_Jobs = new FlowLayoutPanel();
         internal Label lbl_Status = new Label();
 
@@ -46,6 +56,7 @@ namespace BELROTIA
             btn_Save.Click += btn_Save_Click;
             pnl_Jobs.Dock = DockStyle.Fill;
             pnl_Jobs.Controls.Add(btn_Save);
+            AddJobButton(btn_ReadSettings, "Read settings", "Read settings", ReadSettingsFromServer);
 
             lbl_Status.Dock = DockStyle.Bottom;
             lbl_Status.Height = 40;
@@ -55,6 +66,44 @@ namespace BELROTIA
             Controls.Add(lbl_Status);
 
             Load += frm_Main_Load;
+            Shown += frm_Main_Shown;
+        }
+
+        private void AddJobButton(Button button, string text, string job, Action run)
+        {
+            button.Text = text;
+            button.AutoSize = true;
+            button.Click += delegate { RunJob(job, run); };
+            pnl_Jobs.Controls.Add(button);
+        }
+
+        /// <summary>
+        /// A job that fails is logged and shown in the status label, so that a run started with a
+        /// flag still ends.
+        /// </summary>
+        private void RunJob(string job, Action run)
+        {
+            try
+            {
+                run();
+            }
+            catch (Exception ex)
+            {
+                General.LogError(job, ex);
+                lbl_Status.Text = job + ": " + ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// Started with a flag, the window runs that job once and closes, so the program ends.
+        /// </summary>
+        private void frm_Main_Shown(object sender, EventArgs e)
+        {
+            if (m_autoReadSettings)
+            {
+                RunJob("Read settings", ReadSettingsFromServer);
+                Close();
+            }
         }
 
         private void frm_Main_Load(object sender, EventArgs e)
@@ -73,6 +122,42 @@ namespace BELROTIA
             AppSettings.scd_code = txt_ScdCode.Text;
             AppSettings.SaveSettings();
             lbl_Status.Text = "Settings saved.";
+        }
+
+        /// <summary>
+        /// Reads the location's settings from the server and saves them; nothing is saved when the
+        /// server can't be reached.
+        /// </summary>
+        internal void ReadSettingsFromServer()
+        {
+            int settingsRead = new WebRequestMine().CallWebUrl(AppSettings.GetLogsSettingsURL(v_exe), ProcessSettings);
+            if (settingsRead == -1)
+            {
+                lbl_Status.Text = "Read settings: the server could not be reached.";
+                return;
+            }
+            AppSettings.SaveSettings();
+            lbl_Status.Text = "Read settings: " + settingsRead + " settings read.";
+        }
+
+        /// <summary>
+        /// Each &lt;name&gt;value&lt;/name&gt; of a server setting replaces that AppSettings value;
+        /// returns how many did.
+        /// </summary>
+        private int ProcessSettings(string response)
+        {
+            int settingsRead = 0;
+            foreach (string name in SERVER_SETTINGS)
+            {
+                ArrayList values = SynchStructure.ExtractSynchElements(response, name);
+                if (values.Count > 0)
+                {
+                    FieldInfo setting = typeof(AppSettings).GetField(name);
+                    setting.SetValue(null, Convert.ChangeType(values[0], setting.FieldType, CultureInfo.InvariantCulture));
+                    settingsRead++;
+                }
+            }
+            return settingsRead;
         }
     }
 }

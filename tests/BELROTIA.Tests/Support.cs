@@ -156,4 +156,53 @@ namespace BELROTIA.Tests
             return port;
         }
     }
+
+    /// <summary>
+    /// The server stand-in stubs/scd_server.py on a free port of 127.0.0.1, serving the files it is
+    /// given from a data folder of its own.
+    /// </summary>
+    sealed class Server : IDisposable
+    {
+        public readonly string DataFolder = Support.NewFolder();
+        public readonly string Url;
+        readonly Process process;
+
+        public Server(params string[] namesAndContents)
+        {
+            for (int i = 0; i < namesAndContents.Length; i += 2)
+            {
+                File.WriteAllText(Path.Combine(DataFolder, namesAndContents[i]), namesAndContents[i + 1]);
+            }
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(folder, "stubs", "scd_server.py")))
+            {
+                folder = Path.GetDirectoryName(folder);
+            }
+            process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(folder, "stubs", "scd_server.py") + "\" 0 \"" + DataFolder + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            process.ErrorDataReceived += delegate { };
+            process.BeginErrorReadLine();
+            Url = "http://127.0.0.1:" + process.StandardOutput.ReadLine().Trim() + "/";
+        }
+
+        /// <summary>The calls the server took, one line each: method, path, query, body.</summary>
+        public string[] Received()
+        {
+            string log = Path.Combine(DataFolder, "received.log");
+            return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+        }
+    }
 }
