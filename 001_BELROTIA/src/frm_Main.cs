@@ -1,6 +1,7 @@
 using BELROTIA.Common;
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using System.Windows.Forms;
@@ -29,6 +30,7 @@ namespace BELROTIA
         internal TextBox txt_ScdCode = new TextBox();
         internal Button btn_Save = new Button();
         internal Button btn_ReadSettings = new Button();
+        internal Button btn_Synch = new Button();
         internal FlowLayoutPanel pnl_Jobs = new FlowLayoutPanel();
         internal Label lbl_Status = new Label();
 
@@ -57,6 +59,7 @@ namespace BELROTIA
             pnl_Jobs.Dock = DockStyle.Fill;
             pnl_Jobs.Controls.Add(btn_Save);
             AddJobButton(btn_ReadSettings, "Read settings", "Read settings", ReadSettingsFromServer);
+            AddJobButton(btn_Synch, "Synch", "Synch", SynchDevices);
 
             lbl_Status.Dock = DockStyle.Bottom;
             lbl_Status.Height = 40;
@@ -102,6 +105,11 @@ namespace BELROTIA
             if (m_autoReadSettings)
             {
                 RunJob("Read settings", ReadSettingsFromServer);
+                Close();
+            }
+            else if (m_autoSynch)
+            {
+                RunJob("Synch", SynchDevices);
                 Close();
             }
         }
@@ -158,6 +166,73 @@ namespace BELROTIA
                 }
             }
             return settingsRead;
+        }
+
+        /// <summary>
+        /// The devices that the server lists at the URL, one &lt;device&gt; block each.
+        /// </summary>
+        private ArrayList GetDevices(string url)
+        {
+            ArrayList devices = new ArrayList();
+            new WebRequestMine().CallWebUrl(url, delegate (string response)
+            {
+                foreach (string device in SynchStructure.ExtractSynchElements(response, "device"))
+                {
+                    devices.Add(new DeviceInfo(device));
+                }
+                return devices.Count;
+            });
+            return devices;
+        }
+
+        /// <summary>
+        /// Writes every user of the location to every device; a device that fails gets an error
+        /// result and the others go on.
+        /// </summary>
+        internal void SynchDevices()
+        {
+            WebRequestMine webRequest = new WebRequestMine();
+            ArrayList devices = GetDevices(AppSettings.GetSynchSettingsURL(v_exe));
+            ArrayList users = new ArrayList();
+            webRequest.CallWebUrl(AppSettings.GetUserInfoBatchURL(v_exe, 0), delegate (string response)
+            {
+                foreach (string user in SynchStructure.ExtractSynchElements(response, "user"))
+                {
+                    users.Add(new UserInfo((string)SynchStructure.ExtractSynchElements(user, "id")[0], (string)SynchStructure.ExtractSynchElements(user, "info")[0]));
+                }
+                return users.Count;
+            });
+
+            int devicesSynched = 0;
+            foreach (DeviceInfo device in devices)
+            {
+                string did = device.did.ToString();
+                List<string> synchedIds = new List<string>();
+                string result;
+                try
+                {
+                    Device door = new Device(device.ip, device.port);
+                    foreach (UserInfo user in users)
+                    {
+                        door.SetUser(user);
+                        synchedIds.Add(user.id);
+                    }
+                    result = users.Count == 0 ? "OK - no users to synch" : "OK - " + synchedIds.Count + " users synched";
+                    devicesSynched++;
+                }
+                catch (Exception ex)
+                {
+                    General.LogError("SynchDevices " + device.toString(), ex);
+                    result = "ERROR - " + ex.Message;
+                }
+                AppSettings.SaveLastSynchDeviceTime(did, DateTime.Now);
+                AppSettings.SaveLastSynchDeviceResult(did, result);
+                webRequest.CallWebUrl(AppSettings.correctly_synched_user_idsURL(string.Join(",", synchedIds), did, v_exe), null);
+            }
+
+            string message = devicesSynched + "_of_" + devices.Count + "_devices_synched_with_" + users.Count + "_users";
+            webRequest.CallWebUrl(AppSettings.GetSaveSynchResultURL("", message, v_exe), null);
+            lbl_Status.Text = "Synch: " + message.Replace('_', ' ') + ".";
         }
     }
 }
