@@ -3,7 +3,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
+using System.Text;
+using System.Web;
 using System.Windows.Forms;
 
 namespace BELROTIA
@@ -31,6 +34,7 @@ namespace BELROTIA
         internal Button btn_Save = new Button();
         internal Button btn_ReadSettings = new Button();
         internal Button btn_Synch = new Button();
+        internal Button btn_ProcessLogs = new Button();
         internal FlowLayoutPanel pnl_Jobs = new FlowLayoutPanel();
         internal Label lbl_Status = new Label();
 
@@ -60,6 +64,7 @@ namespace BELROTIA
             pnl_Jobs.Controls.Add(btn_Save);
             AddJobButton(btn_ReadSettings, "Read settings", "Read settings", ReadSettingsFromServer);
             AddJobButton(btn_Synch, "Synch", "Synch", SynchDevices);
+            AddJobButton(btn_ProcessLogs, "Process logs", "Process logs", ProcessLogs);
 
             lbl_Status.Dock = DockStyle.Bottom;
             lbl_Status.Height = 40;
@@ -110,6 +115,11 @@ namespace BELROTIA
             else if (m_autoSynch)
             {
                 RunJob("Synch", SynchDevices);
+                Close();
+            }
+            else if (m_autoProcessLogs)
+            {
+                RunJob("Process logs", ProcessLogs);
                 Close();
             }
         }
@@ -233,6 +243,35 @@ namespace BELROTIA
             string message = devicesSynched + "_of_" + devices.Count + "_devices_synched_with_" + users.Count + "_users";
             webRequest.CallWebUrl(AppSettings.GetSaveSynchResultURL("", message, v_exe), null);
             lbl_Status.Text = "Synch: " + message.Replace('_', ' ') + ".";
+        }
+
+        /// <summary>
+        /// Sends each device's events after the last one sent to the server; the newest event is
+        /// remembered only when the server took them.
+        /// </summary>
+        internal void ProcessLogs()
+        {
+            int eventsSent = 0;
+            foreach (DeviceInfo device in GetDevices(AppSettings.GetDevicesListURL(v_exe)))
+            {
+                string did = device.did.ToString();
+                string[] events = new Device(device.ip, device.port).GetEvents(AppSettings.GetLastEventIdFromDevice(did));
+                if (events.Length == 0)
+                {
+                    continue;
+                }
+
+                byte[] postData = Encoding.UTF8.GetBytes("did=" + did + "&logs=" + HttpUtility.UrlEncode(string.Join("\n", events)));
+                if (new WebRequestMine().CallWebUrl(AppSettings.GetSaveLogsURL("", v_exe), postData, response => response == "OK" ? 1 : 0) == 1)
+                {
+                    // Fields of an event: eventId;unixTime;userId.
+                    string[] newest = events.Select(line => line.Split(';')).OrderBy(fields => uint.Parse(fields[0])).Last();
+                    AppSettings.SaveLastEventIdFromDevice(did, int.Parse(newest[0]));
+                    AppSettings.SaveLastLogTimeFromDevice(did, int.Parse(newest[1]));
+                    eventsSent += events.Length;
+                }
+            }
+            lbl_Status.Text = "Process logs: " + eventsSent + " events sent.";
         }
     }
 }
