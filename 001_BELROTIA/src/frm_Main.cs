@@ -35,6 +35,7 @@ namespace BELROTIA
         internal Button btn_ReadSettings = new Button();
         internal Button btn_Synch = new Button();
         internal Button btn_ProcessLogs = new Button();
+        internal Button btn_DoorOpen = new Button();
         internal FlowLayoutPanel pnl_Jobs = new FlowLayoutPanel();
         internal Label lbl_Status = new Label();
 
@@ -65,6 +66,7 @@ namespace BELROTIA
             AddJobButton(btn_ReadSettings, "Read settings", "Read settings", ReadSettingsFromServer);
             AddJobButton(btn_Synch, "Synch", "Synch", SynchDevices);
             AddJobButton(btn_ProcessLogs, "Process logs", "Process logs", ProcessLogs);
+            AddJobButton(btn_DoorOpen, "Door open", "Door open", DoorOpen);
 
             lbl_Status.Dock = DockStyle.Bottom;
             lbl_Status.Height = 40;
@@ -120,6 +122,11 @@ namespace BELROTIA
             else if (m_autoProcessLogs)
             {
                 RunJob("Process logs", ProcessLogs);
+                Close();
+            }
+            else if (m_autoDoorOpen)
+            {
+                RunJob("Door open", DoorOpen);
                 Close();
             }
         }
@@ -272,6 +279,37 @@ namespace BELROTIA
                 }
             }
             lbl_Status.Text = "Process logs: " + eventsSent + " events sent.";
+        }
+
+        /// <summary>
+        /// Opens each door while now lies in one of its schedule's intervals for today, and closes
+        /// it otherwise.
+        /// </summary>
+        internal void DoorOpen()
+        {
+            DateTime now = DateTime.Now;
+            int doorsOpen = 0, doors = 0;
+            foreach (DeviceInfo device in GetDevices(AppSettings.GetDevicesOpenCloseTSSettingsURL(v_exe)))
+            {
+                bool open = false;
+                foreach (DateTime[] interval in new TSInfo(device.ts).getDayTS(now.Day))
+                {
+                    open |= now.TimeOfDay >= interval[0].TimeOfDay && now.TimeOfDay <= interval[1].TimeOfDay;
+                }
+
+                new Device(device.ip, device.port).SetDoor(open);
+                if (open)
+                {
+                    AppSettings.SaveDeviceLastOpenTime(device.did.ToString(), now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    doorsOpen++;
+                }
+                else
+                {
+                    AppSettings.SaveDeviceLastCloseTime(device.did.ToString(), now.ToString("yyyy-MM-dd HH:mm:ss"));
+                }
+                doors++;
+            }
+            lbl_Status.Text = "Door open: " + doorsOpen + " of " + doors + " doors open.";
         }
     }
 }
