@@ -63,10 +63,10 @@ namespace BELROTIA
             btn_Save.Click += btn_Save_Click;
             pnl_Jobs.Dock = DockStyle.Fill;
             pnl_Jobs.Controls.Add(btn_Save);
-            AddJobButton(btn_ReadSettings, "Read settings", "Read settings", ReadSettingsFromServer);
-            AddJobButton(btn_Synch, "Synch", "Synch", SynchDevices);
-            AddJobButton(btn_ProcessLogs, "Process logs", "Process logs", ProcessLogs);
-            AddJobButton(btn_DoorOpen, "Door open", "Door open", DoorOpen);
+            AddJobButton(btn_ReadSettings, "Read settings", ReadSettingsFromServer);
+            AddJobButton(btn_Synch, "Synch", SynchDevices);
+            AddJobButton(btn_ProcessLogs, "Process logs", ProcessLogs);
+            AddJobButton(btn_DoorOpen, "Door open", DoorOpen);
 
             lbl_Status.Dock = DockStyle.Bottom;
             lbl_Status.Height = 40;
@@ -79,9 +79,9 @@ namespace BELROTIA
             Shown += frm_Main_Shown;
         }
 
-        private void AddJobButton(Button button, string text, string job, Action run)
+        private void AddJobButton(Button button, string job, Action run)
         {
-            button.Text = text;
+            button.Text = job;
             button.AutoSize = true;
             button.Click += delegate { RunJob(job, run); };
             pnl_Jobs.Controls.Add(button);
