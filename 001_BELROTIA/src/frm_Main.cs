@@ -288,8 +288,9 @@ namespace BELROTIA
         internal void DoorOpen()
         {
             DateTime now = DateTime.Now;
-            int doorsOpen = 0, doors = 0;
-            foreach (DeviceInfo device in GetDevices(AppSettings.GetDevicesOpenCloseTSSettingsURL(v_exe)))
+            int doorsOpen = 0;
+            ArrayList devices = GetDevices(AppSettings.GetDevicesOpenCloseTSSettingsURL(v_exe));
+            foreach (DeviceInfo device in devices)
             {
                 bool open = false;
                 foreach (DateTime[] interval in new TSInfo(device.ts).getDayTS(now.Day))
@@ -307,9 +308,8 @@ namespace BELROTIA
                 {
                     AppSettings.SaveDeviceLastCloseTime(device.did.ToString(), now.ToString("yyyy-MM-dd HH:mm:ss"));
                 }
-                doors++;
             }
-            lbl_Status.Text = "Door open: " + doorsOpen + " of " + doors + " doors open.";
+            lbl_Status.Text = "Door open: " + doorsOpen + " of " + devices.Count + " doors open.";
         }
     }
 }

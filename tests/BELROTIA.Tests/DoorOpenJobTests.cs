@@ -23,17 +23,14 @@ namespace BELROTIA.Tests
                 + Door(33, now.Day % 28 + 1, first, last);
             using (Server server = new Server("door_ts.txt", doors))
             {
-                string app = Support.CopyProgram(), registry = Support.NewFolder(), devices = Support.NewFolder();
-                string serviceKey = Support.BASE_KEY + "\\BELROTIA site5";
-                Support.WriteKey(registry, Support.BASE_KEY + "\\SCD", "site_url", server.Url, "company", "acme", "scd_code", "X1");
-                Support.WriteKey(registry, serviceKey, "location_id", "5", "company_linked", "acme");
+                string app = Support.CopyProgram(), registry = Support.SiteRegistry(server), devices = Support.NewFolder();
 
                 Support.RunProgram(app, registry, devices, "/dooropen", "5", "acme");
 
                 Assert.Equal("open", File.ReadAllText(Path.Combine(devices, "127.0.0.31_4370", "door.txt")));
                 Assert.Equal("closed", File.ReadAllText(Path.Combine(devices, "127.0.0.32_4370", "door.txt")));
                 Assert.Equal("closed", File.ReadAllText(Path.Combine(devices, "127.0.0.33_4370", "door.txt")));
-                var values = Support.ReadKey(registry, serviceKey);
+                var values = Support.ReadKey(registry, Support.SERVICE_KEY);
                 Assert.True(values.ContainsKey("device_lastopen_time_31"));
                 Assert.False(values.ContainsKey("device_lastclose_time_31"));
                 Assert.True(values.ContainsKey("device_lastclose_time_32"));

@@ -19,10 +19,7 @@ namespace BELROTIA.Tests
         {
             using (Server server = new Server("devices_list.txt", DEVICES))
             {
-                string app = Support.CopyProgram(), registry = Support.NewFolder(), devices = Support.NewFolder();
-                string serviceKey = Support.BASE_KEY + "\\BELROTIA site5";
-                Support.WriteKey(registry, Support.BASE_KEY + "\\SCD", "site_url", server.Url, "company", "acme", "scd_code", "X1");
-                Support.WriteKey(registry, serviceKey, "location_id", "5", "company_linked", "acme");
+                string app = Support.CopyProgram(), registry = Support.SiteRegistry(server), devices = Support.NewFolder();
                 string events = Path.Combine(devices, "127.0.0.1_4370", "events.txt");
                 Directory.CreateDirectory(Path.GetDirectoryName(events));
                 File.WriteAllText(events, EVENTS);
@@ -31,7 +28,7 @@ namespace BELROTIA.Tests
 
                 string post = Assert.Single(SentLogs(server));
                 Assert.EndsWith(" did=21&logs=" + HttpUtility.UrlEncode(EVENTS.TrimEnd()), post);
-                var values = Support.ReadKey(registry, serviceKey);
+                var values = Support.ReadKey(registry, Support.SERVICE_KEY);
                 Assert.Equal("3", values["device_last_log_eventid_21"]);
                 Assert.Equal("1700000300", values["device_lastlog_time_21"]);
                 Assert.Equal("2023-11-14 22:18:20", values["device_lastlog_time_21_fmt"]);
@@ -42,7 +39,7 @@ namespace BELROTIA.Tests
                 File.AppendAllText(events, "4;1700000400;9\n");
                 Support.RunProgram(app, registry, devices, "/logs", "5", "acme");
                 Assert.EndsWith(" did=21&logs=" + HttpUtility.UrlEncode("4;1700000400;9"), SentLogs(server).Last());
-                Assert.Equal("4", Support.ReadKey(registry, serviceKey)["device_last_log_eventid_21"]);
+                Assert.Equal("4", Support.ReadKey(registry, Support.SERVICE_KEY)["device_last_log_eventid_21"]);
             }
         }
 
@@ -51,14 +48,11 @@ namespace BELROTIA.Tests
         {
             using (Server server = new Server("devices_list.txt", DEVICES))
             {
-                string devices = Support.NewFolder(), company = Support.Unique();
+                string devices = Support.NewFolder();
                 Directory.CreateDirectory(Path.Combine(devices, "127.0.0.1_4370"));
                 File.WriteAllText(Path.Combine(devices, "127.0.0.1_4370", "events.txt"), EVENTS);
                 Environment.SetEnvironmentVariable("BELROTIA_DEVICES", devices);
-                Support.SetKey(Support.UseNewRootKey(), "site_url", server.Url, "company", "acme");
-                Support.SetKey(Support.BASE_KEY + "\\BELROTIA " + company, "location_id", "5", "company_linked", company);
-                AppSettings.location_id = "5";
-                AppSettings.company_linked = company;
+                Support.UseSite(server);
                 // The stand-in fails every call it can't log.
                 Directory.CreateDirectory(Path.Combine(server.DataFolder, "received.log"));
                 using (frm_Main main = new frm_Main())

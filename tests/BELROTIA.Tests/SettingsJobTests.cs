@@ -13,8 +13,7 @@ namespace BELROTIA.Tests
         {
             using (Server server = new Server("all_modules.txt", "<timeinterval_settings>6h</timeinterval_settings><clear_logs_periode>24</clear_logs_periode><update_version_info>5.3#01.02.2026#http://127.0.0.1/pkg.zip</update_version_info><site_url>http://elsewhere/</site_url>"))
             {
-                string app = Support.CopyProgram(), registry = Support.NewFolder();
-                Support.WriteKey(registry, SCD_KEY, "site_url", server.Url, "company", "acme", "scd_code", "X1");
+                string app = Support.CopyProgram(), registry = Support.SiteRegistry(server);
 
                 Support.RunProgram(app, registry, Support.NewFolder(), "/settings", "5", "acme");
 

@@ -23,6 +23,7 @@ namespace BELROTIA.Tests
     static class Support
     {
         public const string BASE_KEY = "Software\\SydeDor International";
+        public const string SERVICE_KEY = BASE_KEY + "\\BELROTIA site5";
 
         static Support()
         {
@@ -92,6 +93,31 @@ namespace BELROTIA.Tests
             Directory.CreateDirectory(folder);
             File.Copy(Path.Combine(KeyFolder(registry, key), "values.xml"), Path.Combine(folder, "values.xml"));
             return newKey;
+        }
+
+        /// <summary>
+        /// A registry for the built program: the SCD key points at the server, and location 5 of
+        /// acme has its service key.
+        /// </summary>
+        public static string SiteRegistry(Server server)
+        {
+            string registry = NewFolder();
+            WriteKey(registry, BASE_KEY + "\\SCD", "site_url", server.Url, "company", "acme", "scd_code", "X1");
+            WriteKey(registry, SERVICE_KEY, "location_id", "5", "company_linked", "acme");
+            return registry;
+        }
+
+        /// <summary>
+        /// Points this process's AppSettings at the server, with location 5 of a company of the
+        /// test's own and its service key.
+        /// </summary>
+        public static void UseSite(Server server)
+        {
+            string company = Unique();
+            SetKey(UseNewRootKey(), "site_url", server.Url, "company", "acme");
+            SetKey(BASE_KEY + "\\BELROTIA " + company, "location_id", "5", "company_linked", company);
+            AppSettings.location_id = "5";
+            AppSettings.company_linked = company;
         }
 
         /// <summary>The built program, copied into a folder of its own.</summary>

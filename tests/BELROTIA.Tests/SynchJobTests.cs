@@ -31,10 +31,7 @@ namespace BELROTIA.Tests
             string users = User("7", Record("", "1001", "Ann")) + User("8", Record("fp1~!~fp2", "1002", "Bob", "t!!!!!i!!!!!h!!!!!x!!!!!m")) + User("9", Record("", "1003", "Cid"));
             using (Server server = new Server("all_gzt.txt", DEVICES, "userInfoBatch.txt", users))
             {
-                string app = Support.CopyProgram(), registry = Support.NewFolder(), devices = Support.NewFolder();
-                string serviceKey = Support.BASE_KEY + "\\BELROTIA site5";
-                Support.WriteKey(registry, Support.BASE_KEY + "\\SCD", "site_url", server.Url, "company", "acme", "scd_code", "X1");
-                Support.WriteKey(registry, serviceKey, "location_id", "5", "company_linked", "acme");
+                string app = Support.CopyProgram(), registry = Support.SiteRegistry(server), devices = Support.NewFolder();
 
                 Support.RunProgram(app, registry, devices, "/synch", "5", "acme");
 
@@ -42,7 +39,7 @@ namespace BELROTIA.Tests
                 {
                     Assert.Equal(new[] { "7;Ann;1001", "8;Bob;1002", "9;Cid;1003" }, File.ReadAllLines(Path.Combine(devices, device, "users.txt")));
                 }
-                var values = Support.ReadKey(registry, serviceKey);
+                var values = Support.ReadKey(registry, Support.SERVICE_KEY);
                 Assert.True(values.ContainsKey("device_lastsynch_time_11") && values.ContainsKey("device_lastsynch_time_12"));
                 Assert.Equal("OK - 3 users synched", values["device_lastsynch_result_11"]);
                 Assert.Equal("OK - 3 users synched", values["device_lastsynch_result_12"]);
@@ -56,13 +53,10 @@ namespace BELROTIA.Tests
         {
             using (Server server = new Server("all_gzt.txt", DEVICES, "userInfoBatch.txt", User("7", Record("", "1001", "Ann"))))
             {
-                string devices = Support.NewFolder(), company = Support.Unique();
+                string devices = Support.NewFolder();
                 File.WriteAllText(Path.Combine(devices, "127.0.0.1_4370"), "not a folder");
                 Environment.SetEnvironmentVariable("BELROTIA_DEVICES", devices);
-                Support.SetKey(Support.UseNewRootKey(), "site_url", server.Url, "company", "acme");
-                Support.SetKey(Support.BASE_KEY + "\\BELROTIA " + company, "location_id", "5", "company_linked", company);
-                AppSettings.location_id = "5";
-                AppSettings.company_linked = company;
+                Support.UseSite(server);
                 using (frm_Main main = new frm_Main())
                 {
                     main.Show();
