@@ -83,77 +83,79 @@ namespace BELROTIA.Common
                         if (currSubKey.LastIndexOf(SERVICES_PREFIX, StringComparison.OrdinalIgnoreCase) <= -1)
                             continue;
 
-                        RegistryKey subRegistryKey = Registry.LocalMachine.OpenSubKey(registryKey + "\\" + currSubKey);
-                        string currLocationID = General.Decrypt(subRegistryKey.GetValue("location_id").ToString());
-                        string currCompanyLinked = General.Decrypt(subRegistryKey.GetValue("company_linked").ToString());
+                        using (RegistryKey subRegistryKey = Registry.LocalMachine.OpenSubKey(registryKey + "\\" + currSubKey))
+                        {
+                            string currLocationID = General.Decrypt(subRegistryKey.GetValue("location_id").ToString());
+                            string currCompanyLinked = General.Decrypt(subRegistryKey.GetValue("company_linked").ToString());
 
-                        // A subkey is taken only when both its location_id and its company_linked
-                        // match the values already set, so both must be assigned before this
-                        // method runs.
-                        if (currLocationID != location_id || currCompanyLinked != company_linked)
-                            continue;
+                            // A subkey is taken only when both its location_id and its company_linked
+                            // match the values already set, so both must be assigned before this
+                            // method runs.
+                            if (currLocationID != location_id || currCompanyLinked != company_linked)
+                                continue;
 
-                        General.LogInFile("Service name is = " + subRegistryKey.ToString());
-                        General.LogInFile("currSubKey = " + currSubKey);
-                        // If several subkeys match, every one is loaded in turn and the last one
-                        // enumerated wins, including service_name.
-                        service_name = currSubKey;
-                        General.LogInFile("SET service_name=" + service_name);
+                            General.LogInFile("Service name is = " + subRegistryKey.ToString());
+                            General.LogInFile("currSubKey = " + currSubKey);
+                            // If several subkeys match, every one is loaded in turn and the last one
+                            // enumerated wins, including service_name.
+                            service_name = currSubKey;
+                            General.LogInFile("SET service_name=" + service_name);
                         
-                        timeinterval_logsM = General.Decrypt((string)subRegistryKey.GetValue("timeinterval_logsM", ""));
-                        General.LogInFile("SET timeinterval_logsM=" + timeinterval_logsM);
-                        timeinterval_logsS = General.Decrypt((string)subRegistryKey.GetValue("timeinterval_logsS", ""));
-                        total_sync_enabled = General.Decrypt((string)subRegistryKey.GetValue("total_sync_enabled", ""));
-                        timeinterval_synch = General.Decrypt((string)subRegistryKey.GetValue("timeinterval_synch", ""));
-                        timeinterval_dooropenH = General.Decrypt((string)subRegistryKey.GetValue("timeinterval_dooropenH", ""));
-                        General.LogInFile("SET timeinterval_dooropenH=" + timeinterval_dooropenH);
-                        General.LogInFile("location_id = " + location_id);
-                        General.LogInFile("total_sync_enabled = " + total_sync_enabled);
-                        General.LogInFile("timeinterval_synch = " + timeinterval_synch);
+                            timeinterval_logsM = General.Decrypt((string)subRegistryKey.GetValue("timeinterval_logsM", ""));
+                            General.LogInFile("SET timeinterval_logsM=" + timeinterval_logsM);
+                            timeinterval_logsS = General.Decrypt((string)subRegistryKey.GetValue("timeinterval_logsS", ""));
+                            total_sync_enabled = General.Decrypt((string)subRegistryKey.GetValue("total_sync_enabled", ""));
+                            timeinterval_synch = General.Decrypt((string)subRegistryKey.GetValue("timeinterval_synch", ""));
+                            timeinterval_dooropenH = General.Decrypt((string)subRegistryKey.GetValue("timeinterval_dooropenH", ""));
+                            General.LogInFile("SET timeinterval_dooropenH=" + timeinterval_dooropenH);
+                            General.LogInFile("location_id = " + location_id);
+                            General.LogInFile("total_sync_enabled = " + total_sync_enabled);
+                            General.LogInFile("timeinterval_synch = " + timeinterval_synch);
 
-                        // An empty timeinterval_synch in the service subkey means the sync
-                        // settings are read from APP_ROOT_KEY instead, which overwrites both
-                        // timeinterval_synch and total_sync_enabled.
-                        if (timeinterval_synch == "")
-                        {
-                            General.LogInFile("Reading sync settings from old registry entries.");
-                            ReadOldSettingsForSync();
-                        }
-
-                        if (total_sync_enabled == "")
-                        {
-                            total_sync_enabled = "0";
-                        }
-
-                        // timeinterval_synch has the form "<hours>@<start time>", for example
-                        // "6h@08:30", which gives 6 hours starting at 08:30. A value with no '@'
-                        // leaves timeinterval_synch_startat as it was.
-                        string[] params_arr = timeinterval_synch.Split('@');
-                        try
-                        {
-                            // TryParse sets timeinterval_synch_hours to 0 when parsing fails;
-                            // GetSynch_Timeinterval_Milliseconds later turns 0 into 12 hours.
-                            int.TryParse(params_arr[0].Replace("h", "").Replace("m", ""), out timeinterval_synch_hours);
-                        }
-                        catch { }
-
-                        try
-                        {
-                            if (params_arr.Length > 1)
+                            // An empty timeinterval_synch in the service subkey means the sync
+                            // settings are read from APP_ROOT_KEY instead, which overwrites both
+                            // timeinterval_synch and total_sync_enabled.
+                            if (timeinterval_synch == "")
                             {
-                                // On a failed parse TryParse writes DateTime.MinValue into
-                                // timeinterval_synch_startat, which later counts as a start time
-                                // of 00:00.
-                                DateTime.TryParse(params_arr[1], out timeinterval_synch_startat);
+                                General.LogInFile("Reading sync settings from old registry entries.");
+                                ReadOldSettingsForSync();
                             }
-                        }
-                        catch { }
 
-                        devices = General.Decrypt((string)subRegistryKey.GetValue("devices", ""));
-                        devices_openclose = General.Decrypt((string)subRegistryKey.GetValue("devices_openclose", ""));
-                        // company_linked is reloaded from the same subkey; it already equals the
-                        // decrypted value matched above, so it keeps the same value.
-                        company_linked = General.Decrypt((string)subRegistryKey.GetValue("company_linked", ""));
+                            if (total_sync_enabled == "")
+                            {
+                                total_sync_enabled = "0";
+                            }
+
+                            // timeinterval_synch has the form "<hours>@<start time>", for example
+                            // "6h@08:30", which gives 6 hours starting at 08:30. A value with no '@'
+                            // leaves timeinterval_synch_startat as it was.
+                            string[] params_arr = timeinterval_synch.Split('@');
+                            try
+                            {
+                                // TryParse sets timeinterval_synch_hours to 0 when parsing fails;
+                                // GetSynch_Timeinterval_Milliseconds later turns 0 into 12 hours.
+                                int.TryParse(params_arr[0].Replace("h", "").Replace("m", ""), out timeinterval_synch_hours);
+                            }
+                            catch { }
+
+                            try
+                            {
+                                if (params_arr.Length > 1)
+                                {
+                                    // On a failed parse TryParse writes DateTime.MinValue into
+                                    // timeinterval_synch_startat, which later counts as a start time
+                                    // of 00:00.
+                                    DateTime.TryParse(params_arr[1], out timeinterval_synch_startat);
+                                }
+                            }
+                            catch { }
+
+                            devices = General.Decrypt((string)subRegistryKey.GetValue("devices", ""));
+                            devices_openclose = General.Decrypt((string)subRegistryKey.GetValue("devices_openclose", ""));
+                            // company_linked is reloaded from the same subkey; it already equals the
+                            // decrypted value matched above, so it keeps the same value.
+                            company_linked = General.Decrypt((string)subRegistryKey.GetValue("company_linked", ""));
+                        }
                     }
                 }
             }
@@ -184,6 +186,11 @@ namespace BELROTIA.Common
             catch (Exception ex)
             {
                 General.LogError("ReadSettings", ex);
+            }
+
+            if (rkApp != null)
+            {
+                rkApp.Close();
             }
         }
 
@@ -284,6 +291,11 @@ namespace BELROTIA.Common
                 service_pwd = General.Decrypt((string)rkApp.GetValue("service_pwd", ""));
             }
             catch { }
+
+            if (rkApp != null)
+            {
+                rkApp.Close();
+            }
 
             try
             {
@@ -447,6 +459,11 @@ namespace BELROTIA.Common
             }
             catch { }
 
+            if (rkApp != null)
+            {
+                rkApp.Close();
+            }
+
         }
 
         private static string GetRegValue(string reg_ValueName, string defValue)
@@ -471,6 +488,11 @@ namespace BELROTIA.Common
             {
                 General.LogError("GetRegValue:" + reg_ValueName + "::", ex);
             }
+
+            if (rkApp != null)
+            {
+                rkApp.Close();
+            }
             return my_appsecret;
         }
 
@@ -493,6 +515,11 @@ namespace BELROTIA.Common
             catch (Exception ex)
             {
                 General.LogError("SaveRegValue:" + APP_ROOT_KEY + ":" + reg_ValueName + "=" + reg_Value, ex);
+            }
+
+            if (rkApp != null)
+            {
+                rkApp.Close();
             }
         }
 
@@ -548,8 +575,8 @@ namespace BELROTIA.Common
 
         /// <summary>
         /// The URL builders below append "/" to site_url itself when it does not end in a slash, so
-        /// after the first call the stored setting carries the slash. None of the query values are
-        /// URL-escaped.
+        /// after the first call the stored setting carries the slash. Of the query values only the
+        /// synch result message is URL-escaped.
         /// </summary>
         public static string GetLogsSettingsURL(string v_exe)
         {
@@ -697,9 +724,8 @@ namespace BELROTIA.Common
                 company_name = General.MD5(company_linked + ":" + scd_code);
             }
 
-            // p_message is put into the query without escaping, so characters such as '&' or '#'
-            // in it change the URL.
-            return site_url + "API/savesynchresult.php?location_id=" + General.MD5(location_id) + "&p=" + company_name + "&extra_p=" + extraControl + "&m=" + p_message + "&v_exe=" + v_exe + "&v=" + local_version_info;
+            // p_message is escaped, so characters such as '&' or '#' in it reach the server as text.
+            return site_url + "API/savesynchresult.php?location_id=" + General.MD5(location_id) + "&p=" + company_name + "&extra_p=" + extraControl + "&m=" + Uri.EscapeDataString(p_message) + "&v_exe=" + v_exe + "&v=" + local_version_info;
         }
 
 
@@ -1116,6 +1142,11 @@ namespace BELROTIA.Common
             catch (Exception ex)
             {
                 General.LogError("SaveLocalVersionInfo", ex);
+            }
+
+            if (rkApp != null)
+            {
+                rkApp.Close();
             }
         }
 

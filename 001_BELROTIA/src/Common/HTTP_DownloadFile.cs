@@ -205,6 +205,8 @@ namespace BELROTIA.Common
             try
             {
                 byte[] webPageBytes = new byte[8192];
+                char[] webPageChars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(webPageBytes.Length)];
+                System.Text.Decoder webPageDecoder = System.Text.Encoding.UTF8.GetDecoder();
                 string readString = null;
                 int n = 0;
 
@@ -220,9 +222,9 @@ namespace BELROTIA.Common
                     if (n != 0)
                     {
 
-                        // Decoding as ASCII turns non-ASCII bytes into "?". It also decodes each
-                        // chunk on its own.
-                        readString = System.Text.Encoding.ASCII.GetString(webPageBytes, 0, n);
+                        // The page is decoded as UTF-8; the decoder keeps a character split
+                        // between two chunks until its last bytes arrive.
+                        readString = new string(webPageChars, 0, webPageDecoder.GetChars(webPageBytes, 0, n, webPageChars, 0));
                         webPageString.Append(readString);
                     }
                     System.Windows.Forms.Application.DoEvents();

@@ -39,6 +39,11 @@ namespace BELROTIA.Common
                     catch (WebException ex)
                     {
                         i++;
+                        // An error status comes with a response; closing it frees its connection.
+                        if (ex.Response != null)
+                        {
+                            ex.Response.Close();
+                        }
                         General.LogInFile("CallWebUrl EXCEPTION nr. " + i + ", WebException status: " + ex.Status + ", retry");
                     }
                 } while (response == null && i < exCount);
@@ -52,31 +57,34 @@ namespace BELROTIA.Common
                 }
 
                 // GetResponse usually throws for statuses other than 200, so in practice this
-                // branch is mostly a guard.
-                if (response != null && response.StatusCode == HttpStatusCode.OK)
+                // branch is mostly a guard. The using closes the response on every way out.
+                using (response)
                 {
-                    Stream recStream = response.GetResponseStream();
-                    StreamReader readStream = new StreamReader(recStream, System.Text.Encoding.Default);
-                    string recContent = readStream.ReadToEnd();
-                    recContent = recContent.Replace("<br>", Environment.NewLine);           // ne glih post, po navadi je tuki <br>
-                    recContent = recContent.TrimEnd('\r', '\n');                            // ne glih post, po navadi je tuki kakšen \n.
-                    // NE LOGAJ <userInfoBatch>, enaka zadeva pri biostars call.
-                    if (url.Contains("t=1e3fc2e7d57cd3950899ce1cb039582b"))
+                    if (response != null && response.StatusCode == HttpStatusCode.OK)
                     {
-                        General.LogInFile("CallWebUrl result <userInfoBatch> not logged");
-                    }
-                    else
-                    {
-                        General.LogInFile("CallWebUrl result: " + recContent);
-                    }
+                        Stream recStream = response.GetResponseStream();
+                        StreamReader readStream = new StreamReader(recStream, System.Text.Encoding.Default);
+                        string recContent = readStream.ReadToEnd();
+                        recContent = recContent.Replace("<br>", Environment.NewLine);           // ne glih post, po navadi je tuki <br>
+                        recContent = recContent.TrimEnd('\r', '\n');                            // ne glih post, po navadi je tuki kakšen \n.
+                        // NE LOGAJ <userInfoBatch>, enaka zadeva pri biostars call.
+                        if (url.Contains("t=1e3fc2e7d57cd3950899ce1cb039582b"))
+                        {
+                            General.LogInFile("CallWebUrl result <userInfoBatch> not logged");
+                        }
+                        else
+                        {
+                            General.LogInFile("CallWebUrl result: " + recContent);
+                        }
 
-                    readStream.Close();
-                    recStream.Close();
-                    response.Close();
+                        readStream.Close();
+                        recStream.Close();
+                        response.Close();
 
-                    if (f_processor != null)
-                    {
-                        return f_processor(recContent);
+                        if (f_processor != null)
+                        {
+                            return f_processor(recContent);
+                        }
                     }
                 }
 

@@ -89,24 +89,26 @@ namespace BELROTIA.Common
                             // start.
                             if (thisKey.LastIndexOf(AppSettings.SERVICES_PREFIX_MAIN, StringComparison.OrdinalIgnoreCase) > -1)
                             {
-                                RegistryKey currentKey = Registry.LocalMachine.OpenSubKey(firstKey + @"\" + thisKey);
-                                ServiceInfo si = new ServiceInfo(thisKey);
-                                if (si.GetStatus() != "Stopped")
+                                using (RegistryKey currentKey = Registry.LocalMachine.OpenSubKey(firstKey + @"\" + thisKey))
                                 {
-                                    result = si.Stop();
+                                    ServiceInfo si = new ServiceInfo(thisKey);
+                                    if (si.GetStatus() != "Stopped")
+                                    {
+                                        result = si.Stop();
 
-                                    // Success is recognised only by the text that si.Stop()
-                                    // returns; a reply shorter than 9 characters throws and is
-                                    // reported as an unexpected exception.
-                                    string part1 = result.Substring(0, 9);
-                                    if (part1 == "Service '")
-                                    {
-                                        log("stopped service " + si.GetServiceName());
-                                    }
-                                    else
-                                    {
-                                        log("ERROR si.Stop() for service " + si.GetServiceName() + " : " + result);
-                                        return false;
+                                        // Success is recognised only by the text that si.Stop()
+                                        // returns; a reply shorter than 9 characters throws and is
+                                        // reported as an unexpected exception.
+                                        string part1 = result.Substring(0, 9);
+                                        if (part1 == "Service '")
+                                        {
+                                            log("stopped service " + si.GetServiceName());
+                                        }
+                                        else
+                                        {
+                                            log("ERROR si.Stop() for service " + si.GetServiceName() + " : " + result);
+                                            return false;
+                                        }
                                     }
                                 }
                             }
@@ -120,12 +122,14 @@ namespace BELROTIA.Common
                     // Failures here are logged but do not change the result, so a missing monitor
                     // service does not block the update.
                     String serviceName = "IdentySoft Service Monitor";
-                    ServiceController service = new ServiceController();
-                    service.ServiceName = serviceName;
-                    if (service.Status != ServiceControllerStatus.Stopped)
+                    using (ServiceController service = new ServiceController())
                     {
-                        service.Stop();
-                        log("stopped service " + serviceName);
+                        service.ServiceName = serviceName;
+                        if (service.Status != ServiceControllerStatus.Stopped)
+                        {
+                            service.Stop();
+                            log("stopped service " + serviceName);
+                        }
                     }
                 }
                 catch (Exception e)
@@ -173,15 +177,17 @@ namespace BELROTIA.Common
                             {
 
                                 // get company
-                                RegistryKey currentKey = Registry.LocalMachine.OpenSubKey(firstKey + @"\" + thisKey);
-                                // Each service subkey must hold company_linked; if the value is
-                                // missing, ToString() on null throws and nothing is sent.
-                                string company = General.Decrypt(currentKey.GetValue("company_linked").ToString(), true);
-                                // Several services can be linked to the same company; each company
-                                // is sent only once.
-                                if (!companyNamesList.Contains(company))
+                                using (RegistryKey currentKey = Registry.LocalMachine.OpenSubKey(firstKey + @"\" + thisKey))
                                 {
-                                    companyNamesList.Add(company);
+                                    // Each service subkey must hold company_linked; if the value is
+                                    // missing, ToString() on null throws and nothing is sent.
+                                    string company = General.Decrypt(currentKey.GetValue("company_linked").ToString(), true);
+                                    // Several services can be linked to the same company; each company
+                                    // is sent only once.
+                                    if (!companyNamesList.Contains(company))
+                                    {
+                                        companyNamesList.Add(company);
+                                    }
                                 }
 
                             }
@@ -192,17 +198,19 @@ namespace BELROTIA.Common
                                 if (thisKey.Equals("SCD", StringComparison.OrdinalIgnoreCase))
                                 {
                                     // get site url
-                                    RegistryKey currentKey = Registry.LocalMachine.OpenSubKey(firstKey + @"\" + thisKey);
-
-                                    //get & set company
-                                    string company = General.Decrypt(currentKey.GetValue("company").ToString(), true);
-                                    if (!companyNamesList.Contains(company))
+                                    using (RegistryKey currentKey = Registry.LocalMachine.OpenSubKey(firstKey + @"\" + thisKey))
                                     {
-                                        companyNamesList.Add(company);
-                                    }
 
-                                    // get & set site url
-                                    site_url = General.Decrypt(currentKey.GetValue("site_url").ToString(), true);
+                                        //get & set company
+                                        string company = General.Decrypt(currentKey.GetValue("company").ToString(), true);
+                                        if (!companyNamesList.Contains(company))
+                                        {
+                                            companyNamesList.Add(company);
+                                        }
+
+                                        // get & set site url
+                                        site_url = General.Decrypt(currentKey.GetValue("site_url").ToString(), true);
+                                    }
                                 }
                             }
                         }
@@ -336,29 +344,31 @@ namespace BELROTIA.Common
                         {
                             if (thisKey.LastIndexOf(AppSettings.SERVICES_PREFIX_MAIN, StringComparison.OrdinalIgnoreCase) > -1)
                             {
-                                RegistryKey currentKey = Registry.LocalMachine.OpenSubKey(firstKey + @"\" + thisKey);
-                                ServiceInfo si = new ServiceInfo(thisKey);
-                                // Only services reported exactly as "Stopped" are started; those
-                                // in a pending state are left alone.
-                                if (si.GetStatus() == "Stopped")
+                                using (RegistryKey currentKey = Registry.LocalMachine.OpenSubKey(firstKey + @"\" + thisKey))
                                 {
-                                    result = si.Start();
-
-                                    string part1 = result.Substring(0, 9);
-                                    if (part1 == "Service '")
+                                    ServiceInfo si = new ServiceInfo(thisKey);
+                                    // Only services reported exactly as "Stopped" are started; those
+                                    // in a pending state are left alone.
+                                    if (si.GetStatus() == "Stopped")
                                     {
-                                        log("started service " + si.GetServiceName());
-                                    }
-                                    else
-                                    {
-                                        log("ERROR si.Start() for service " + si.GetServiceName() + " : " + result);
-                                        return false;
-                                    }
+                                        result = si.Start();
 
-                                    // With onlyStartFirstOne, the loop ends after the first
-                                    // service that was actually started; services that were
-                                    // already running are passed over.
-                                    if (onlyStartFirstOne) { break; }
+                                        string part1 = result.Substring(0, 9);
+                                        if (part1 == "Service '")
+                                        {
+                                            log("started service " + si.GetServiceName());
+                                        }
+                                        else
+                                        {
+                                            log("ERROR si.Start() for service " + si.GetServiceName() + " : " + result);
+                                            return false;
+                                        }
+
+                                        // With onlyStartFirstOne, the loop ends after the first
+                                        // service that was actually started; services that were
+                                        // already running are passed over.
+                                        if (onlyStartFirstOne) { break; }
+                                    }
                                 }
                             }
                         }
@@ -381,9 +391,13 @@ namespace BELROTIA.Common
 
         public static void log(string text)
         {
-            // The Logs folder must already exist, and any failure to write propagates to the
-            // caller; inside the catch blocks above that means the exception escapes.
-            File.AppendAllText(logFileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " : " + text + "\r\n");
+            // A missing Logs folder or a locked file loses the line, so that the steps still return
+            // false instead of throwing.
+            try
+            {
+                File.AppendAllText(logFileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " : " + text + "\r\n");
+            }
+            catch { }
         }
     }
 }
