@@ -100,89 +100,91 @@ namespace BELROTIA.Common
                         // company_linked equal the current values is used.
                         if (currSubKey.LastIndexOf(BELROTIA.Common.AppSettings.SERVICES_PREFIX, StringComparison.OrdinalIgnoreCase) > -1)
                         {
-                            RegistryKey currKey = Registry.LocalMachine.OpenSubKey(registryKey + "\\" + currSubKey);
-                            // Every matching subkey must hold location_id and company_linked
-                            // values. If either is missing, ToString on null throws and nothing
-                            // here catches it.
-                            string lid = BELROTIA.Common.General.Decrypt(currKey.GetValue("location_id").ToString(), true);
-                            string clinked = BELROTIA.Common.General.Decrypt(currKey.GetValue("company_linked").ToString(), true);
-
-                            // If several subkeys match, the last one in enumeration order wins.
-                            // Each one overwrites the fields below.
-                            if(lid == location_id && clinked == company_linked)
+                            using (RegistryKey currKey = Registry.LocalMachine.OpenSubKey(registryKey + "\\" + currSubKey))
                             {
+                                // Every matching subkey must hold location_id and company_linked
+                                // values. If either is missing, ToString on null throws and nothing
+                                // here catches it.
+                                string lid = BELROTIA.Common.General.Decrypt(currKey.GetValue("location_id").ToString(), true);
+                                string clinked = BELROTIA.Common.General.Decrypt(currKey.GetValue("company_linked").ToString(), true);
 
-                                General.LogInFile("Service name is = " + currKey.ToString(), false);
-                                General.LogInFile("currSubKey = " + currSubKey, false);
+                                // If several subkeys match, the last one in enumeration order wins.
+                                // Each one overwrites the fields below.
+                                if(lid == location_id && clinked == company_linked)
+                                {
 
-                                service_name = currSubKey;
-                                General.LogInFile("SET service_name=" + service_name, false);
+                                    General.LogInFile("Service name is = " + currKey.ToString(), false);
+                                    General.LogInFile("currSubKey = " + currSubKey, false);
 
-                                timeinterval_logsM = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("timeinterval_logsM", ""), true);
-                                General.LogInFile("SET timeinterval_logsM=" + timeinterval_logsM, false);
-                                timeinterval_logsS = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("timeinterval_logsS", ""), true);
+                                    service_name = currSubKey;
+                                    General.LogInFile("SET service_name=" + service_name, false);
 
-                                total_sync_enabled = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("total_sync_enabled", ""), true);
-                                timeinterval_synch = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("timeinterval_synch", ""), true);
+                                    timeinterval_logsM = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("timeinterval_logsM", ""), true);
+                                    General.LogInFile("SET timeinterval_logsM=" + timeinterval_logsM, false);
+                                    timeinterval_logsS = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("timeinterval_logsS", ""), true);
+
+                                    total_sync_enabled = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("total_sync_enabled", ""), true);
+                                    timeinterval_synch = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("timeinterval_synch", ""), true);
                                 
-                                timeinterval_dooropenH = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("timeinterval_dooropenH", ""), true);
-                                General.LogInFile("SET timeinterval_dooropenH=" + timeinterval_dooropenH, false);
+                                    timeinterval_dooropenH = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("timeinterval_dooropenH", ""), true);
+                                    General.LogInFile("SET timeinterval_dooropenH=" + timeinterval_dooropenH, false);
 
 
-                                BELROTIA.Common.General.LogInFile("location_id = " + location_id, false);
-                                BELROTIA.Common.General.LogInFile("total_sync_enabled = " + total_sync_enabled, false);
-                                BELROTIA.Common.General.LogInFile("timeinterval_synch = " + timeinterval_synch, false);
+                                    BELROTIA.Common.General.LogInFile("location_id = " + location_id, false);
+                                    BELROTIA.Common.General.LogInFile("total_sync_enabled = " + total_sync_enabled, false);
+                                    BELROTIA.Common.General.LogInFile("timeinterval_synch = " + timeinterval_synch, false);
 
-                                // An empty per-service value falls back to the shared root key.
-                                // That call overwrites total_sync_enabled too, which is then read
-                                // again only through the empty check below.
-                                if (timeinterval_synch == "")
-                                {
-                                    BELROTIA.Common.General.LogInFile("Reading sync settings from old registry entries.", false);
-                                    ReadOldSettingsForSync();
-                                }
-
-                                if (total_sync_enabled == "")
-                                {
-                                    total_sync_enabled = "0";
-                                }
-
-                                // Format is "<n>h|m@<start time>". The unit letter is removed and
-                                // only the number is kept. Example: "6h@02:00" gives 6 and a start
-                                // at 02:00.
-                                string[] timeinterval_synch_parts = timeinterval_synch.Split('@');
-                                //first part - hours, minutes
-
-                                try
-                                {
-                                    // TryParse writes 0 when parsing fails. The sync interval
-                                    // method later turns that 0 into 12 hours.
-                                    int.TryParse(timeinterval_synch_parts[0].Replace("h", "").Replace("m", ""), out timeinterval_synch_hours);
-                                    
-                                }
-                                catch
-                                { 
-                                }
-
-                                try
-                                {
-                                    //second part - start_at                                    
-                                    if (timeinterval_synch_parts.Length > 1)
+                                    // An empty per-service value falls back to the shared root key.
+                                    // That call overwrites total_sync_enabled too, which is then read
+                                    // again only through the empty check below.
+                                    if (timeinterval_synch == "")
                                     {
-                                        // A failed parse leaves start_at at DateTime.MinValue,
-                                        // which means a midnight start.
-                                        DateTime.TryParse(timeinterval_synch_parts[1], out timeinterval_synch_startat);
+                                        BELROTIA.Common.General.LogInFile("Reading sync settings from old registry entries.", false);
+                                        ReadOldSettingsForSync();
                                     }
-                                }
-                                catch
-                                {
-                                }
 
-                                devices = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("devices", ""), true);
-                                devices_openclose = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("devices_openclose", ""), true);
-                                // company_linked is replaced by the value stored under the matched
-                                // subkey. It is the same value already compared above.
-                                company_linked = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("company_linked", ""), true);
+                                    if (total_sync_enabled == "")
+                                    {
+                                        total_sync_enabled = "0";
+                                    }
+
+                                    // Format is "<n>h|m@<start time>". The unit letter is removed and
+                                    // only the number is kept. Example: "6h@02:00" gives 6 and a start
+                                    // at 02:00.
+                                    string[] timeinterval_synch_parts = timeinterval_synch.Split('@');
+                                    //first part - hours, minutes
+
+                                    try
+                                    {
+                                        // TryParse writes 0 when parsing fails. The sync interval
+                                        // method later turns that 0 into 12 hours.
+                                        int.TryParse(timeinterval_synch_parts[0].Replace("h", "").Replace("m", ""), out timeinterval_synch_hours);
+                                    
+                                    }
+                                    catch
+                                    { 
+                                    }
+
+                                    try
+                                    {
+                                        //second part - start_at                                    
+                                        if (timeinterval_synch_parts.Length > 1)
+                                        {
+                                            // A failed parse leaves start_at at DateTime.MinValue,
+                                            // which means a midnight start.
+                                            DateTime.TryParse(timeinterval_synch_parts[1], out timeinterval_synch_startat);
+                                        }
+                                    }
+                                    catch
+                                    {
+                                    }
+
+                                    devices = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("devices", ""), true);
+                                    devices_openclose = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("devices_openclose", ""), true);
+                                    // company_linked is replaced by the value stored under the matched
+                                    // subkey. It is the same value already compared above.
+                                    company_linked = BELROTIA.Common.General.Decrypt((string)currKey.GetValue("company_linked", ""), true);
+                                }
                             }
                         }
                     }
@@ -215,6 +217,11 @@ namespace BELROTIA.Common
             }
             catch (Exception ex)
             { BELROTIA.Common.General.LogError("ReadSettings", ex); }
+
+            if (k != null)
+            {
+                k.Close();
+            }
         }
 
         /// <summary>
@@ -298,6 +305,11 @@ namespace BELROTIA.Common
             }
             catch (Exception ex)
             { }
+
+            if (k != null)
+            {
+                k.Close();
+            }
           
             // The log interval strings come from ReadSettingsService, so that must run first or
             // these parse as empty. A value of 0 or one that does not parse is raised to 1 minute.
@@ -448,6 +460,11 @@ namespace BELROTIA.Common
 
             }
             catch (Exception ex) { }
+
+            if (k != null)
+            {
+                k.Close();
+            }
         }
 
         private static string GetRegValue(string reg_ValueName, string defValue)
@@ -474,6 +491,11 @@ namespace BELROTIA.Common
             catch (Exception ex)
             { BELROTIA.Common.General.LogError("GetRegValue:" + reg_ValueName+"::", ex);}
 
+            if (k != null)
+            {
+                k.Close();
+            }
+
             return reg_Value;
         }
 
@@ -497,6 +519,11 @@ namespace BELROTIA.Common
             }
             catch (Exception ex)
             { BELROTIA.Common.General.LogError("SaveRegValue:" + APP_ROOT_KEY + ":"+reg_ValueName + "=" + reg_Value, ex);}
+
+            if (k != null)
+            {
+                k.Close();
+            }
         }
 
         private static void SaveRegValueForService(string reg_ValueName, string reg_Value)
@@ -521,7 +548,7 @@ namespace BELROTIA.Common
 
             string registryKey = APP_ROOT_KEY_BASE;
 
-            // If the subkey is missing, k is null and the Close call below throws outside the try.
+            // If the subkey is missing, k is null, and GetValue throws inside the try.
             RegistryKey k = Registry.LocalMachine.OpenSubKey(registryKey + "\\" + service_name);
             try
             {
@@ -539,7 +566,10 @@ namespace BELROTIA.Common
             {
                 res = "ERROR - " + ex.Message;
             }
-            k.Close();
+            if (k != null)
+            {
+                k.Close();
+            }
 
             if (needsDecode)
             {
@@ -1042,6 +1072,11 @@ namespace BELROTIA.Common
             }
             catch (Exception ex)
             { BELROTIA.Common.General.LogError("SaveLocalVersionInfo", ex); }
+
+            if (k != null)
+            {
+                k.Close();
+            }
         }
 
         /// <summary>

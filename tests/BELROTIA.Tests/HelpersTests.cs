@@ -189,6 +189,9 @@ namespace BELROTIA.Tests
             CommonSettings.company_linked = company;
             CommonSettings.ReadSettingsService();
             Assert.Equal("belrotia " + company, CommonSettings.service_name, ignoreCase: true);
+
+            CommonSettings.service_name = "BELROTIA " + Support.Unique();
+            Assert.StartsWith("ERROR - ", CommonSettings.GetLastSynchDeviceResult("11"));
         }
     }
 }
