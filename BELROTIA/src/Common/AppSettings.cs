@@ -468,7 +468,7 @@ namespace BELROTIA.Common
 
         private static string GetRegValue(string reg_ValueName, string defValue)
         {
-            string my_appsecret = defValue;
+            string reg_Value = defValue;
 
             RegistryKey hklm = null;
             RegistryKey rkApp = null;
@@ -482,7 +482,7 @@ namespace BELROTIA.Common
                     rkApp = hklm.CreateSubKey(APP_ROOT_KEY, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 }
 
-                my_appsecret = (string)rkApp.GetValue(reg_ValueName, defValue);
+                reg_Value = (string)rkApp.GetValue(reg_ValueName, defValue);
             }
             catch (Exception ex)
             {
@@ -493,7 +493,7 @@ namespace BELROTIA.Common
             {
                 rkApp.Close();
             }
-            return my_appsecret;
+            return reg_Value;
         }
 
         private static void SaveRegValue(string reg_ValueName, string reg_Value)
@@ -623,12 +623,12 @@ namespace BELROTIA.Common
                 site_url += "/";
             }
 
-            string company_name = General.MD5("");
+            string p = General.MD5("");
             if (company != "")
             {
-                company_name = General.MD5(company_linked + ":" + scd_code);
+                p = General.MD5(company_linked + ":" + scd_code);
             }
-            return site_url + "API/getsettingsMULTI.php?location_id=" + General.MD5(location_id) + "&p=" + company_name + "&t=" + General.MD5("devices_list") + "&v_exe=" + v_exe + "&v=" + local_version_info;
+            return site_url + "API/getsettingsMULTI.php?location_id=" + General.MD5(location_id) + "&p=" + p + "&t=" + General.MD5("devices_list") + "&v_exe=" + v_exe + "&v=" + local_version_info;
         }
 
         public static string GetSynchSettingsURL(string v_exe)
@@ -638,13 +638,13 @@ namespace BELROTIA.Common
                 site_url += "/";
             }
 
-            string company_name = General.MD5("");
+            string p = General.MD5("");
             if (company != "")
             {
-                company_name = General.MD5(company_linked + ":" + scd_code);
+                p = General.MD5(company_linked + ":" + scd_code);
             }
 
-            return site_url + "API/getsettingsMULTI.php?location_id=" + General.MD5(location_id) + "&p=" + company_name + "&t=" + General.MD5("all_gzt") + "&v_exe=" + v_exe + "&v=" + local_version_info;
+            return site_url + "API/getsettingsMULTI.php?location_id=" + General.MD5(location_id) + "&p=" + p + "&t=" + General.MD5("all_gzt") + "&v_exe=" + v_exe + "&v=" + local_version_info;
         }
 
         public static string getSlavesInfoURL(string v_exe, string slaveIds, string total_sync_type)
@@ -654,13 +654,13 @@ namespace BELROTIA.Common
                 site_url += "/";
             }
 
-            string company_name = General.MD5("");
+            string p = General.MD5("");
             if (company != "")
             {
-                company_name = General.MD5(company_linked + ":" + scd_code);
+                p = General.MD5(company_linked + ":" + scd_code);
             }
 
-            return site_url + "API/getsettingsMULTI.php?location_id=" + General.MD5(location_id) + "&p=" + company_name + "&slaveIds=" + slaveIds + "&total_sync_type=" + total_sync_type + "&v_exe=" + v_exe + "&t=" + General.MD5("getSlavesInfo");
+            return site_url + "API/getsettingsMULTI.php?location_id=" + General.MD5(location_id) + "&p=" + p + "&slaveIds=" + slaveIds + "&total_sync_type=" + total_sync_type + "&v_exe=" + v_exe + "&t=" + General.MD5("getSlavesInfo");
         }
 
         public static string GetDevicesOpenCloseTSSettingsURL(string v_exe)
@@ -670,13 +670,13 @@ namespace BELROTIA.Common
                 site_url += "/";
             }
 
-            string company_name = General.MD5("");
+            string p = General.MD5("");
             if (company != "")
             {
-                company_name = General.MD5(company_linked + ":" + scd_code);
+                p = General.MD5(company_linked + ":" + scd_code);
             }
 
-            return site_url + "API/getsettingsMULTI.php?location_id=" + General.MD5(location_id) + "&p=" + company_name + "&t=" + General.MD5("door_ts") + "&v_exe=" + v_exe + "&v=" + local_version_info;
+            return site_url + "API/getsettingsMULTI.php?location_id=" + General.MD5(location_id) + "&p=" + p + "&t=" + General.MD5("door_ts") + "&v_exe=" + v_exe + "&v=" + local_version_info;
         }
 
         public static string GetSaveLogsURL(string p_extraControl, string v_exe)
@@ -689,11 +689,11 @@ namespace BELROTIA.Common
                 extraControl = p_extraControl;
             }
 
-            string company_name = General.MD5("");
+            string p = General.MD5("");
 
             if (company != "")
             {
-                company_name = General.MD5(company_linked + ":" + scd_code);
+                p = General.MD5(company_linked + ":" + scd_code);
             }
 
             if (!site_url.EndsWith("/") && !site_url.EndsWith("\\"))
@@ -701,7 +701,7 @@ namespace BELROTIA.Common
                 site_url += "/";
             }
 
-            return site_url + "API/savelogs.php?location_id=" + General.MD5(location_id) + "&extra_p=" + extraControl + "&p=" + company_name + "&v_exe=" + v_exe + "&v=" + local_version_info;
+            return site_url + "API/savelogs.php?location_id=" + General.MD5(location_id) + "&extra_p=" + extraControl + "&p=" + p + "&v_exe=" + v_exe + "&v=" + local_version_info;
         }
 
         public static string GetSaveSynchResultURL(string p_extraControl, string p_message, string v_exe)
@@ -717,15 +717,15 @@ namespace BELROTIA.Common
                 site_url += "/";
             }
 
-            string company_name = General.MD5("");
+            string p = General.MD5("");
 
             if (company != "")
             {
-                company_name = General.MD5(company_linked + ":" + scd_code);
+                p = General.MD5(company_linked + ":" + scd_code);
             }
 
             // p_message is escaped, so characters such as '&' or '#' in it reach the server as text.
-            return site_url + "API/savesynchresult.php?location_id=" + General.MD5(location_id) + "&p=" + company_name + "&extra_p=" + extraControl + "&m=" + Uri.EscapeDataString(p_message) + "&v_exe=" + v_exe + "&v=" + local_version_info;
+            return site_url + "API/savesynchresult.php?location_id=" + General.MD5(location_id) + "&p=" + p + "&extra_p=" + extraControl + "&m=" + Uri.EscapeDataString(p_message) + "&v_exe=" + v_exe + "&v=" + local_version_info;
         }
 
 
@@ -736,12 +736,12 @@ namespace BELROTIA.Common
                 site_url += "/";
             }
 
-            string company_name = General.MD5("");
+            string p = General.MD5("");
             if (company != "")
             {
-                company_name = General.MD5(company_linked + ":" + scd_code);
+                p = General.MD5(company_linked + ":" + scd_code);
             }
-            return site_url + "API/getsettingsMULTI.php?location_id=" + General.MD5(location_id) + "&p=" + company_name + "&t=" + General.MD5("userInfoBatch") + "&v_exe=" + v_exe + "&userInfoNeedsFaces=" + userInfoNeedsFaces + "&v=" + local_version_info;
+            return site_url + "API/getsettingsMULTI.php?location_id=" + General.MD5(location_id) + "&p=" + p + "&t=" + General.MD5("userInfoBatch") + "&v_exe=" + v_exe + "&userInfoNeedsFaces=" + userInfoNeedsFaces + "&v=" + local_version_info;
         }
 
         public static string correctly_synched_user_idsURL(string ids, string did, string v_exe)
@@ -753,14 +753,14 @@ namespace BELROTIA.Common
                 site_url += "/";
             }
 
-            string company_name = General.MD5("");
+            string p = General.MD5("");
 
             if (company != "")
             {
-                company_name = General.MD5(company_linked + ":" + scd_code);
+                p = General.MD5(company_linked + ":" + scd_code);
             }
 
-            return site_url + "API/usersSetSynchTime.php?location_id=" + General.MD5(location_id) + "&p=" + company_name + "&extra_p=" + extraControl + "&ids=" + ids + "&did=" + did + "&v_exe=" + v_exe;
+            return site_url + "API/usersSetSynchTime.php?location_id=" + General.MD5(location_id) + "&p=" + p + "&extra_p=" + extraControl + "&ids=" + ids + "&did=" + did + "&v_exe=" + v_exe;
         }
 
         public static string getClearDeletebufferUrl(string v_exe)
@@ -770,14 +770,14 @@ namespace BELROTIA.Common
                 site_url += "/";
             }
 
-            string company_name = General.MD5("");
+            string p = General.MD5("");
 
             if (company != "")
             {
-                company_name = General.MD5(company_linked + ":" + scd_code);
+                p = General.MD5(company_linked + ":" + scd_code);
             }
 
-            return site_url + "API/apiClearDeleteBuffer.php?p=" + company_name + "&v_exe=" + v_exe + "&v=" + local_version_info;
+            return site_url + "API/apiClearDeleteBuffer.php?p=" + p + "&v_exe=" + v_exe + "&v=" + local_version_info;
         }
 
         public static string GetObtainRelaisURL(string p_extraControl, string v_exe)
@@ -788,11 +788,11 @@ namespace BELROTIA.Common
                 extraControl = p_extraControl;
             }
 
-            string company_name = General.MD5("");
+            string p = General.MD5("");
 
             if (company != "")
             {
-                company_name = General.MD5(company + ":" + scd_code);
+                p = General.MD5(company + ":" + scd_code);
             }
 
             if (!site_url.EndsWith("/") && !site_url.EndsWith("\\"))
@@ -800,7 +800,7 @@ namespace BELROTIA.Common
                 site_url += "/";
             }
 
-            return site_url + "API/obtainrelais.php?location_id=" + General.MD5(location_id) + "&extra_p=" + extraControl + "&p=" + company_name + "&v_exe=" + v_exe + "&v=" + local_version_info;
+            return site_url + "API/obtainrelais.php?location_id=" + General.MD5(location_id) + "&extra_p=" + extraControl + "&p=" + p + "&v_exe=" + v_exe + "&v=" + local_version_info;
         }
 
         public static string GetIsLockModulesEnabledURL(string v_exe)
