@@ -243,9 +243,7 @@ namespace BELROTIA.Common
                         
             try
             {
-                int key_pos = APP_ROOT_KEY.LastIndexOf("\\");
-                // key_pos is not used. The base key is cut to a fixed length here, the same as in
-                // ReadSettingsService.
+                // The base key is cut to a fixed length here, the same as in ReadSettingsService.
                 APP_ROOT_KEY_BASE = APP_ROOT_KEY.Substring(0, 30);
                 hk = Registry.LocalMachine;                
                 k = hk.OpenSubKey(APP_ROOT_KEY, true);
@@ -303,7 +301,7 @@ namespace BELROTIA.Common
                 service_user = BELROTIA.Common.General.Decrypt((string)k.GetValue("service_user", ""), true);
                 service_pwd = BELROTIA.Common.General.Decrypt((string)k.GetValue("service_pwd", ""), true);
             }
-            catch (Exception ex)
+            catch
             { }
 
             if (k != null)
@@ -436,7 +434,7 @@ namespace BELROTIA.Common
                 k.SetValue("timeinterval_clearlogs", BELROTIA.Common.General.Encrypt(timeinterval_clearlogs, true));
                 k.SetValue("clear_logs_periode", BELROTIA.Common.General.Encrypt(clear_logs_periode, true));
                 k.SetValue("timeinterval_settings", BELROTIA.Common.General.Encrypt(timeinterval_settings, true));
-                k.SetValue("time_devices_clock_synch", BELROTIA.Common.General.Encrypt((time_devices_clock_synch.ToString() != null ? time_devices_clock_synch.ToString() : ""), true));
+                k.SetValue("time_devices_clock_synch", BELROTIA.Common.General.Encrypt(time_devices_clock_synch.ToString(), true));
                 k.SetValue("update_version_info", BELROTIA.Common.General.Encrypt(update_version_info, true));
                 k.SetValue("local_version_info", BELROTIA.Common.General.Encrypt(local_version_info, true));
                 k.SetValue("device_enable_disable", BELROTIA.Common.General.Encrypt(device_enable_disable, true));
@@ -459,7 +457,7 @@ namespace BELROTIA.Common
                 k.SetValue("service_pwd", BELROTIA.Common.General.Encrypt(service_pwd, true));
 
             }
-            catch (Exception ex) { }
+            catch { }
 
             if (k != null)
             {
@@ -528,11 +526,9 @@ namespace BELROTIA.Common
 
         private static void SaveRegValueForService(string reg_ValueName, string reg_Value)
         {
-            string registryKey = APP_ROOT_KEY_BASE;
-
             // Writes into the per-service subkey found by ReadSettingsService. If service_name is
             // empty or the key is missing, k is null and the call throws to the caller.
-            RegistryKey k = Registry.LocalMachine.OpenSubKey(registryKey + "\\" + service_name, true);
+            RegistryKey k = Registry.LocalMachine.OpenSubKey(APP_ROOT_KEY_BASE + "\\" + service_name, true);
             k.SetValue(reg_ValueName, reg_Value);
             k.Close();
         }
@@ -546,10 +542,8 @@ namespace BELROTIA.Common
         {
             string res;
 
-            string registryKey = APP_ROOT_KEY_BASE;
-
             // If the subkey is missing, k is null, and GetValue throws inside the try.
-            RegistryKey k = Registry.LocalMachine.OpenSubKey(registryKey + "\\" + service_name);
+            RegistryKey k = Registry.LocalMachine.OpenSubKey(APP_ROOT_KEY_BASE + "\\" + service_name);
             try
             {
                 object valObj = k.GetValue(reg_ValueName);
@@ -701,7 +695,7 @@ namespace BELROTIA.Common
             if (company != "")
                 p = BELROTIA.Common.General.MD5(company_linked + ":" + scd_code);
 
-            return site_url + "API/getsettingsMULTI.php?location_id=" + BELROTIA.Common.General.MD5(location_id) + "&p=" + p + "&t=" + BELROTIA.Common.General.MD5("userInfoBatch") + "&v_exe=" + v_exe + "&userInfoNeedsFaces=" + userInfoNeedsFaces + "&v=" + local_version_info; ;
+            return site_url + "API/getsettingsMULTI.php?location_id=" + BELROTIA.Common.General.MD5(location_id) + "&p=" + p + "&t=" + BELROTIA.Common.General.MD5("userInfoBatch") + "&v_exe=" + v_exe + "&userInfoNeedsFaces=" + userInfoNeedsFaces + "&v=" + local_version_info;
         }
 
         public static string correctly_synched_user_idsURL(string ids, string did, string v_exe)
@@ -834,8 +828,8 @@ namespace BELROTIA.Common
             DateTime next_synch = DateTime.Now.Date;
             // Only the hour and minute of start_at count. Its date and seconds are dropped, and
             // the schedule is anchored to today.
-            next_synch = next_synch.AddMinutes((double)synch_startat_time.Minute);
-            next_synch = next_synch.AddHours((double)synch_startat_time.Hour);
+            next_synch = next_synch.AddMinutes(synch_startat_time.Minute);
+            next_synch = next_synch.AddHours(synch_startat_time.Hour);
 
             DateTime now = DateTime.Now;
             double minutesToStart = 0;
@@ -885,7 +879,7 @@ namespace BELROTIA.Common
             {
                 next_synch = next_synch.AddMinutes(timeinterval_synch_hours_min);
                 minutesToStart = next_synch.Subtract(now).TotalMinutes;
-                s = s + "Next Synch Start Time:" + (DateTime.Now).AddMinutes(minutesToStart) + "\n";
+                s = s + "Next Synch Start Time:" + DateTime.Now.AddMinutes(minutesToStart) + "\n";
             }
 
             BELROTIA.Common.General.LogInFile(minutesToStart + " minutes until the enxt sync", false);
@@ -914,13 +908,13 @@ namespace BELROTIA.Common
 
         public static void SaveLastSynchDeviceTime(string p_did, DateTime p_lastTime)
         {
-            SaveRegValueForService("device_lastsynch_time_" + p_did, p_lastTime != null ? p_lastTime.ToString() : "");
+            SaveRegValueForService("device_lastsynch_time_" + p_did, p_lastTime.ToString());
         }
 
 
         public static void SaveAutoUpdateCounter()
         {
-            SaveRegValue("autoupdate_counter", autoupdate_counter.ToString() != null ? autoupdate_counter.ToString() : "");
+            SaveRegValue("autoupdate_counter", autoupdate_counter.ToString());
         }
         public static void SaveLastAutoUpdateTime()
         {
@@ -941,7 +935,7 @@ namespace BELROTIA.Common
 
         public static void SaveLastLogTimeFromDevice(string p_did, int p_lastTime)
         {
-            SaveRegValueForService("device_lastlog_time_" + p_did, p_lastTime != null ? p_lastTime.ToString() : "");
+            SaveRegValueForService("device_lastlog_time_" + p_did, p_lastTime.ToString());
 
             try
             {
@@ -950,7 +944,7 @@ namespace BELROTIA.Common
                 System.DateTime currCSTime = new System.DateTime(1970, 1, 1).AddSeconds(p_lastTime);
                 string itime_fmt = currCSTime.ToString("yyyy-MM-dd HH:mm:ss");
 
-                SaveRegValueForService("device_lastlog_time_" + p_did + "_fmt", itime_fmt != null ? itime_fmt : "");
+                SaveRegValueForService("device_lastlog_time_" + p_did + "_fmt", itime_fmt);
             }
             catch
             {
@@ -960,7 +954,7 @@ namespace BELROTIA.Common
 
         public static void SaveLastEventIdFromDevice(string p_did, int p_lastEventId)
         {
-            SaveRegValueForService("device_last_log_eventid_" + p_did, p_lastEventId != null ? p_lastEventId.ToString() : "");
+            SaveRegValueForService("device_last_log_eventid_" + p_did, p_lastEventId.ToString());
         }
 
 
@@ -1050,7 +1044,7 @@ namespace BELROTIA.Common
         #region Save/Get Versions Info
         public static void SaveSCDVersionInfo()
         {
-            SaveRegValue("scd_version_info", BELROTIA.Common.General.Encrypt(scd_version_info.ToString(), true));
+            SaveRegValue("scd_version_info", BELROTIA.Common.General.Encrypt(scd_version_info, true));
         }
 
         public static void SaveLocalVersionInfo()
@@ -1068,7 +1062,7 @@ namespace BELROTIA.Common
                     k = hk.CreateSubKey(APP_ROOT_KEY, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 }
 
-                k.SetValue("local_version_info", BELROTIA.Common.General.Encrypt(local_version_info.ToString(), true));
+                k.SetValue("local_version_info", BELROTIA.Common.General.Encrypt(local_version_info, true));
             }
             catch (Exception ex)
             { BELROTIA.Common.General.LogError("SaveLocalVersionInfo", ex); }

@@ -211,12 +211,10 @@ namespace BELROTIA.Common
             RegistryKey rkApp = null;
             try
             {
-                int last_bk_index = APP_ROOT_KEY.LastIndexOf("\\");
                 // This is the same 30-character cut as in ReadSettingsService; it throws when
                 // APP_ROOT_KEY is shorter, and then every value read after it keeps its earlier or
                 // default value.
-                string newRoot = APP_ROOT_KEY.Substring(0, 30);
-                APP_ROOT_KEY_BASE = newRoot;
+                APP_ROOT_KEY_BASE = APP_ROOT_KEY.Substring(0, 30);
  
                 hklm = Registry.LocalMachine;
                 rkApp = hklm.OpenSubKey(APP_ROOT_KEY, true);
@@ -430,7 +428,7 @@ namespace BELROTIA.Common
                 rkApp.SetValue("clear_logs_periode", General.Encrypt(clear_logs_periode));
 
                 rkApp.SetValue("timeinterval_settings", General.Encrypt(timeinterval_settings));
-                rkApp.SetValue("time_devices_clock_synch", General.Encrypt(time_devices_clock_synch.ToString() ?? ""));
+                rkApp.SetValue("time_devices_clock_synch", General.Encrypt(time_devices_clock_synch.ToString()));
 
                 rkApp.SetValue("update_version_info", General.Encrypt(update_version_info));
                 rkApp.SetValue("local_version_info", General.Encrypt(local_version_info));
@@ -530,8 +528,7 @@ namespace BELROTIA.Common
         /// </summary>
         private static void SaveRegValueForService(string reg_ValueName, string reg_Value)
         {
-            var registryKey = APP_ROOT_KEY_BASE;
-            RegistryKey rkApp = Registry.LocalMachine.OpenSubKey(registryKey + "\\" + service_name, true);
+            RegistryKey rkApp = Registry.LocalMachine.OpenSubKey(APP_ROOT_KEY_BASE + "\\" + service_name, true);
             rkApp.SetValue(reg_ValueName, reg_Value);
             rkApp.Close();
         }
@@ -543,8 +540,7 @@ namespace BELROTIA.Common
         private static string GetRegValueForService(string reg_ValueName, bool needsDecode)
         {
             string val_result;
-            var registryKey = APP_ROOT_KEY_BASE;
-            RegistryKey rkApp = Registry.LocalMachine.OpenSubKey(registryKey + "\\" + service_name);
+            RegistryKey rkApp = Registry.LocalMachine.OpenSubKey(APP_ROOT_KEY_BASE + "\\" + service_name);
             try
             {
                 var regValue = rkApp.GetValue(reg_ValueName);
@@ -896,9 +892,7 @@ namespace BELROTIA.Common
                 timeinterval_synch_hours = 12;
             }
 
-            int hoursInMinutes = timeinterval_synch_hours;
-
-            hoursInMinutes = (timeinterval_synch_hours > 0) ? (timeinterval_synch_hours * 60) : (-1 * timeinterval_synch_hours);
+            int hoursInMinutes = (timeinterval_synch_hours > 0) ? (timeinterval_synch_hours * 60) : (-1 * timeinterval_synch_hours);
 
             string s_times = "";
             DateTime startTime = timeinterval_synch_startat;
@@ -999,17 +993,17 @@ namespace BELROTIA.Common
 
         public static void SaveLastSynchDeviceTime(string p_did, DateTime p_lastTime)
         {
-            SaveRegValueForService("device_lastsynch_time_" + p_did, p_lastTime.ToString() ?? "");
+            SaveRegValueForService("device_lastsynch_time_" + p_did, p_lastTime.ToString());
         }
 
         public static void SaveAutoUpdateCounter()
         {
-            SaveRegValue("autoupdate_counter", autoupdate_counter.ToString() ?? "");
+            SaveRegValue("autoupdate_counter", autoupdate_counter.ToString());
         }
 
         public static void SaveLastAutoUpdateTime()
         {
-            SaveRegValue("autoupdate_lastdate", autoupdate_lastdate.ToString("yyyy-MM-dd HH:mm:ss") ?? "");
+            SaveRegValue("autoupdate_lastdate", autoupdate_lastdate.ToString("yyyy-MM-dd HH:mm:ss"));
         }
 
         public static string GetLastSynchDeviceResult(string p_did)
@@ -1024,7 +1018,7 @@ namespace BELROTIA.Common
 
         public static void SaveLastLogTimeFromDevice(string p_did, int p_lastTime)
         {
-            SaveRegValueForService("device_lastlog_time_" + p_did, p_lastTime.ToString() ?? "");
+            SaveRegValueForService("device_lastlog_time_" + p_did, p_lastTime.ToString());
             try
              {
                 // p_lastTime is taken as seconds since 1970-01-01. For example, 86400 gives
@@ -1033,14 +1027,14 @@ namespace BELROTIA.Common
                 DateTime localTime = new DateTime(1970, 1, 1).AddSeconds(p_lastTime);
                 string localTimeStr = localTime.ToString("yyyy-MM-dd HH:mm:ss");
 
-                SaveRegValueForService("device_lastlog_time_" + p_did + "_fmt", localTimeStr ?? "");
+                SaveRegValueForService("device_lastlog_time_" + p_did + "_fmt", localTimeStr);
             }
             catch { }
         }
 
         public static void SaveLastEventIdFromDevice(string p_did, int p_lastEventId)
         {
-            SaveRegValueForService("device_last_log_eventid_" + p_did, p_lastEventId.ToString() ?? "");
+            SaveRegValueForService("device_last_log_eventid_" + p_did, p_lastEventId.ToString());
         }
 
         public static void SaveLastClearLogPeriodeTime(string p_did, string timestamp)
@@ -1112,7 +1106,7 @@ namespace BELROTIA.Common
 
         public static void SaveDeleteLogsLastDate()
         {
-            SaveRegValue("delete_logs_lastdate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") ?? "");
+            SaveRegValue("delete_logs_lastdate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         }
 
         /// <summary>
@@ -1120,7 +1114,7 @@ namespace BELROTIA.Common
         /// </summary>
         public static void SaveSCDVersionInfo()
         {
-            SaveRegValue("scd_version_info", General.Encrypt(scd_version_info.ToString()));
+            SaveRegValue("scd_version_info", General.Encrypt(scd_version_info));
         }
 
         public static void SaveLocalVersionInfo()
@@ -1137,7 +1131,7 @@ namespace BELROTIA.Common
                     rkApp = hklm.CreateSubKey(APP_ROOT_KEY, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 }
 
-                rkApp.SetValue("local_version_info", General.Encrypt(local_version_info.ToString()));
+                rkApp.SetValue("local_version_info", General.Encrypt(local_version_info));
             }
             catch (Exception ex)
             {

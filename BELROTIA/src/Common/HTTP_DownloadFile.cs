@@ -148,7 +148,6 @@ namespace BELROTIA.Common
                     binReader = new System.IO.BinaryReader(webPageResponse.GetResponseStream());
                     // FileMode.Create truncates any existing file at destPath.
                     webPageStream = new System.IO.FileStream(destPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
-                    System.IO.StreamWriter logStream = new System.IO.StreamWriter(webPageStream);
 
 
                     int read = 0;
